@@ -5,7 +5,6 @@ using System.Linq;
 using Microsoft.Extensions.Logging;
 using Telerik.Reporting;
 using Telerik.Reporting.Services;
-using Talrenia.Common.Models;
 using Talrenia.TelerikReporting.Data;
 
 namespace Talrenia.TelerikReporting

@@ -3,14 +3,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Talrenia.Common.Models;
 using Talrenia.TelerikReporting.Data;
 using Telerik.Reporting;
 using Telerik.Reporting.Processing;
 using Telerik.WebReportDesigner.Services;
 using Telerik.WebReportDesigner.Services.Models;
 using Talrenia.TelerikReporting.Extensions;
-using Talrenia.TelerikReporting.Services;
 using Newtonsoft.Json;
 
 namespace Talrenia.TelerikReporting

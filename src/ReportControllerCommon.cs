@@ -59,6 +59,7 @@ public class ReportControllerCommon
     )
         where TKey : struct, IEquatable<TKey>
     {
+        controller.InstanceId = instanceID;
         BaseDeleteInstance(clientID, instanceID);
         if (CustomResolver<TKey>.ReportSources.ContainsKey(controller.InstanceId))
         {

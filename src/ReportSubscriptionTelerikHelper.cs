@@ -1,8 +1,4 @@
 using Talrenia.TelerikReporting.Data;
-using Talrenia.TelerikReporting.Subscriptions;
-using Talrenia.TelerikReporting.Subscriptions.Entities;
-using Talrenia.TelerikReporting.Subscriptions.Triggers;
-using Talrenia.TelerikReporting.Subscriptions.Triggers.TelerikEntities;
 
 namespace Talrenia.TelerikReporting;
 

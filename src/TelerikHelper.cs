@@ -8,7 +8,6 @@ using System.Globalization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Telerik.Reporting;
-using Telerik.Reporting.Cache.File;
 using Telerik.Reporting.Cache.Interfaces;
 using Telerik.Reporting.Processing;
 using Telerik.Reporting.Services;
