@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Telerik.Reporting;
 
@@ -8,12 +9,17 @@ using Telerik.Reporting;
 
 namespace Talrenia.TelerikReporting.Tests;
 
-/// <summary>The example host on the local PostgreSQL, with its error logs kept for the tests.</summary>
+/// <summary>The example host on a test database of the local PostgreSQL, with its error logs kept for the tests.</summary>
 public class HostFixture : WebApplicationFactory<Program>
 {
 	public LogSink Log { get; } = new();
 
-	protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.ConfigureLogging(logging => logging.AddProvider(Log));
+	protected override void ConfigureWebHost(IWebHostBuilder builder) => builder
+		.ConfigureAppConfiguration(configuration => configuration.AddInMemoryCollection(new Dictionary<string, string>
+		{
+			["ConnectionStrings:DefaultConnection"] = "Host=127.0.0.1;Port=5432;Database=talrenia_reporting_tests;Username=postgres"
+		}))
+		.ConfigureLogging(logging => logging.AddProvider(Log));
 
 	/// <summary>Every item of a report, with those of its subreports and navigate-to-report actions.</summary>
 	public static IEnumerable<ReportItemBase> AllItems(ReportItemBase parent) => parent.Items.SelectMany(item => new[] { item }
