@@ -13,11 +13,8 @@ public class ReportConnectionStringManager
 {
 	private readonly string connectionString;
 
-	protected IServiceProvider ServiceProvider { get; }
-
 	public ReportConnectionStringManager(IServiceProvider serviceProvider, string connectionString)
 	{
-		ServiceProvider = serviceProvider;
 		this.connectionString = connectionString;
 	}
 
