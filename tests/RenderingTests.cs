@@ -46,6 +46,7 @@ public class RenderingTests(HostFixture host)
 		Assert.Contains("Parameter Region = West", text);
 		Assert.Contains("  Region=West, Year=2024, Amount=24004", text);
 		Assert.Contains("  Region=West, Year=2025, Amount=25004", text);
+		Assert.Contains("  Region=North, Year=2023, Amount=23005", await host.CreateClient().GetStringAsync("/render/Sales.trdp?Region=North&Years=2023"));
 	}
 
 	[Fact]
