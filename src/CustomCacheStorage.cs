@@ -149,22 +149,27 @@ namespace Talrenia.TelerikReporting
             private static readonly ConcurrentDictionary<string, DelayedDisposable> DelayedDisposables = new ConcurrentDictionary<string, DelayedDisposable>();
             private static readonly ConcurrentDictionary<string, SemaphoreSlim> localLocks = new ConcurrentDictionary<string, SemaphoreSlim>();
             private bool disposedValue;
+            private SemaphoreSlim localLock;
 
             public static IDisposable AquireLock(IDistributedLockProvider distributedLockProvider,
                  string key)
             {
                 SemaphoreSlim localLock = localLocks.GetOrAdd(key, k => new SemaphoreSlim(1, 1));
 
+                // The local lock is held until the returned handle is disposed, so threads of this
+                // process take the shared distributed handle one at a time.
+                localLock.Wait();
                 try
                 {
-                    localLock.Wait();
                     DelayedDisposable delayedDisposable = DelayedDisposables.GetOrAdd(key, k => new DelayedDisposable(key, TimeSpan.FromSeconds(5), distributedLockProvider.AcquireLock(key)));
                     delayedDisposable.Reset();
+                    delayedDisposable.localLock = localLock;
                     return delayedDisposable;
                 }
-                finally
+                catch
                 {
                     localLock.Release();
+                    throw;
                 }
             }
 
@@ -206,6 +211,7 @@ namespace Talrenia.TelerikReporting
             public void Dispose()
             {
                 _ = Timer.Change(Delay, Timeout.InfiniteTimeSpan);
+                localLock.Release();
             }
         }
     }

@@ -38,8 +38,10 @@ namespace Talrenia.TelerikReporting
 
             if (data == null)
             {
-                string path = Path.Combine(reportDirectory, reportId);
-                if (File.Exists(path))
+                // Only a file inside the report directory is read.
+                string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(reportDirectory)) + Path.DirectorySeparatorChar;
+                string path = Path.GetFullPath(Path.Combine(root, reportId));
+                if (path.StartsWith(root, StringComparison.Ordinal) && File.Exists(path))
                 {
                     data = File.ReadAllBytes(path);
                 }

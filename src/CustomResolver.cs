@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -21,7 +22,7 @@ namespace Talrenia.TelerikReporting
         private IReportingDbContext<TKey> db;
         private readonly ILogger Logger;
         private readonly IServiceProvider serviceProvider;
-        internal static Dictionary<string, ClientReportSource> ReportSources = [];
+        internal static ConcurrentDictionary<string, ClientReportSource> ReportSources = [];
 
         public ICustomResolverController controller { get; private set; }
         public ReportBase reportInstance { get; set; }
@@ -99,14 +100,15 @@ namespace Talrenia.TelerikReporting
                                 clientReportSource.ParameterValues = new Dictionary<string, object?>();
                             }
 
+                            // A copy keeps the stored values, with the given parameters over them.
                             clientReportSource = new ClientReportSource()
                             {
-                                ParameterValues = new Dictionary<string, object?>()
+                                ParameterValues = new Dictionary<string, object?>(clientReportSource.ParameterValues)
                             };
 
                             foreach (var item in parameters)
                             {
-                                clientReportSource.ParameterValues.Add(item.Name, item.Value);
+                                clientReportSource.ParameterValues[item.Name] = item.Value;
                             }
 
                             source.Parameters.AddRange(parameters);

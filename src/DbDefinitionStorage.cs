@@ -27,7 +27,7 @@ namespace Talrenia.TelerikReporting
 
         public virtual IEnumerable<string> ListDefinitions()
         {
-            var supplierNames = db.ReportHeader.Select(r => r.FileName).ToList();
+            var supplierNames = db.ReportHeader.Where(r => !r.Deleted).Select(r => r.FileName).ToList();
             return supplierNames;
         }
 
@@ -61,38 +61,36 @@ namespace Talrenia.TelerikReporting
                 if (result != null)
                 {
                     var reportVersion = await db.ReportVersion.Where(rv => rv.ReportHeaderID == definitionGuid).OrderByDescending(rv=>rv.Version).FirstOrDefaultAsync();
-                    if (reportVersion != null)
-                    {
-                        var newReportVersion = db.ReportVersion.New();
-                        newReportVersion.ReportHeaderID = result.IDReportHeader;
-                        newReportVersion.Version = reportVersion.Version + 1;
-                        newReportVersion.BinaryData = definition;
+                    var newReportVersion = db.ReportVersion.New();
+                    newReportVersion.ReportHeaderID = result.IDReportHeader;
+                    newReportVersion.Version = (reportVersion?.Version ?? 0) + 1;
+                    newReportVersion.BinaryData = definition;
 
-                        db.ReportVersion.Add(newReportVersion);
-                        await db.SaveChangesAsync();
-                    }
+                    db.ReportVersion.Add(newReportVersion);
+                    await db.SaveChangesAsync();
                 }
                 
             }
             else
             {
                 var result = await db.ReportHeader.FirstOrDefaultAsync(rh => rh.FileName == definitionId && !rh.Deleted);
-                if (result != null)
+                if (result == null)
                 {
-                    var reportVersion = await db.ReportVersion.Where(rv => rv.ReportHeaderID == result.IDReportHeader).OrderByDescending(rv => rv.Version).FirstOrDefaultAsync();
-                    if (reportVersion != null)
-                    {
-                        var newReportVersion = db.ReportVersion.New();
-                        newReportVersion.ReportHeaderID = result.IDReportHeader;
-                        newReportVersion.Version = reportVersion.Version + 1;
-                        newReportVersion.BinaryData = definition;
-
-                        db.ReportVersion.Add(newReportVersion);
-                        await db.SaveChangesAsync();
-
-                    }
-
+                    // A new name gets a new header, whose first version is saved below.
+                    result = db.ReportHeader.New();
+                    result.IDReportHeader = Guid.NewGuid();
+                    result.FileName = definitionId;
+                    db.ReportHeader.Add(result);
                 }
+
+                var reportVersion = await db.ReportVersion.Where(rv => rv.ReportHeaderID == result.IDReportHeader).OrderByDescending(rv => rv.Version).FirstOrDefaultAsync();
+                var newReportVersion = db.ReportVersion.New();
+                newReportVersion.ReportHeaderID = result.IDReportHeader;
+                newReportVersion.Version = (reportVersion?.Version ?? 0) + 1;
+                newReportVersion.BinaryData = definition;
+
+                db.ReportVersion.Add(newReportVersion);
+                await db.SaveChangesAsync();
             }
 
         }
@@ -117,6 +115,15 @@ namespace Talrenia.TelerikReporting
                 }
 
             }                               
+            else
+            {
+                var result = await db.ReportHeader.Where(rh => rh.FileName == definitionId && !rh.Deleted).FirstOrDefaultAsync();
+                if (result != null)
+                {
+                    result.Deleted = true;
+                    await db.SaveChangesAsync();
+                }
+            }
         }
 
         public virtual Task<ResourceFolderModel> CreateFolderAsync(CreateFolderModel model)
@@ -204,7 +211,7 @@ namespace Talrenia.TelerikReporting
 
             if (db.ReportHeader.Any())
             {
-                return db.ReportHeader.FirstOrDefault(r => r.FileName == uri);
+                return db.ReportHeader.FirstOrDefault(r => r.FileName == uri && !r.Deleted);
             }
             else
             {

@@ -9,6 +9,7 @@
  * ObjectDataSource that holds that result.
  */
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Reflection;
 using System.Xml;
 using Newtonsoft.Json.Linq;
@@ -27,10 +28,10 @@ public class ReportBaseDataSourceManager<TKey>
 {
     /// <summary>
     /// A static field of a generic class, so one dictionary is shared by every manager with the
-    /// same TKey; an entry lasts until ClearCache removes it.
+    /// same TKey, concurrent requests included; an entry lasts until ClearCache removes it.
     /// </summary>
-    private static Dictionary<ClientReportSource, Dictionary<string, object>> cache
-        = new Dictionary<ClientReportSource, Dictionary<string, object>>();
+    private static ConcurrentDictionary<ClientReportSource, Dictionary<string, object>> cache
+        = new ConcurrentDictionary<ClientReportSource, Dictionary<string, object>>();
 
     private IReportingDbContext<TKey> db;
     private ReportBase report;
@@ -45,7 +46,7 @@ public class ReportBaseDataSourceManager<TKey>
     {
         if (reportSource != null)
         {
-            cache.Remove(reportSource);
+            cache.TryRemove(reportSource, out _);
         }
     }
 
@@ -154,9 +155,9 @@ public class ReportBaseDataSourceManager<TKey>
     {
         if (reportSource != null)
         {
-            if (cache.ContainsKey(reportSource))
+            if (cache.TryGetValue(reportSource, out var cached))
             {
-                return cache[reportSource];
+                return cached;
             }
         }
 
@@ -228,9 +229,9 @@ public class ReportBaseDataSourceManager<TKey>
         if (sourceReportSource is UriReportSource)
         {
             var uriReportSource = (UriReportSource)sourceReportSource;
-            // The URI is opened as a file before ValidateReportSource checks it for an expression.
-            var reportInstance = UnpackageReport(uriReportSource);
+            // An expression is rejected before the URI is opened as a file.
             ValidateReportSource(uriReportSource.Uri);
+            var reportInstance = UnpackageReport(uriReportSource);
             var dataSources = await GetDataSources(cancellationToken);
             SetObjectDataSource(reportInstance, dataSources);
 

@@ -28,7 +28,11 @@ public class ReportControllerCommon
 
             controller.InstanceId = tempInstanceId;
             controller.source = Source.CreateInstance;
-            var res = BaseCreateInstance(clientID, reportSource) as JsonResult;
+            var baseResult = BaseCreateInstance(clientID, reportSource);
+            if (baseResult is not JsonResult res)
+            {
+                return baseResult;
+            }
             controller.InstanceId = res.Value.ReflectionGetValue<string>("InstanceId");
             if (CustomResolver<TKey>.ReportSources.ContainsKey(controller.InstanceId))
             {
@@ -36,7 +40,7 @@ public class ReportControllerCommon
             }
             else
             {
-                CustomResolver<TKey>.ReportSources.Add(controller.InstanceId, reportSource);
+                CustomResolver<TKey>.ReportSources.TryAdd(controller.InstanceId, reportSource);
             }
             if (ReportClasses.ContainsKey(tempInstanceId) &&
                 !ReportClasses.ContainsKey(controller.InstanceId)
@@ -48,7 +52,7 @@ public class ReportControllerCommon
         }
         finally
         {
-            CustomResolver<TKey>.ReportSources.Remove(tempInstanceId);
+            CustomResolver<TKey>.ReportSources.TryRemove(tempInstanceId, out _);
             ReportClasses.TryRemove(tempInstanceId, out ReportBase v);
         }
     }
@@ -64,7 +68,7 @@ public class ReportControllerCommon
         if (CustomResolver<TKey>.ReportSources.ContainsKey(controller.InstanceId))
         {
             ReportBaseDataSourceManager<TKey>.ClearCache(CustomResolver<TKey>.ReportSources[controller.InstanceId]);
-            CustomResolver<TKey>.ReportSources.Remove(controller.InstanceId);
+            CustomResolver<TKey>.ReportSources.TryRemove(controller.InstanceId, out _);
         }
         ReportClasses.TryRemove(controller.InstanceId, out ReportBase v);
     }
@@ -99,7 +103,7 @@ public class ReportControllerCommon
         }
         finally
         {
-            CustomResolver<TKey>.ReportSources.Remove(instanceID);
+            CustomResolver<TKey>.ReportSources.TryRemove(instanceID, out _);
             controller.ParametersOnly = false;
             if (ReportClasses.ContainsKey(instanceID))
             {
@@ -110,9 +114,8 @@ public class ReportControllerCommon
 
     public static ReportProgressStatus GetProgress(string instanceID)
     {
-        if (ReportClasses.ContainsKey(instanceID))
+        if (ReportClasses.TryGetValue(instanceID, out var rep))
         {
-            var rep = ReportClasses[instanceID];
             if (rep.ProgressComplete)
             {
                 _ = Task.Run(async () =>
@@ -157,14 +160,19 @@ public class ReportControllerCommon
 
         var sources = CancellationTokenSources.AddOrUpdate(cancellationKey, (key) =>
         {
+            CancellationTokenSourceRecord record = null;
             var ctsPage = new CancellationTokenSource();
             ctsPage.CancelAfter(TimeSpan.FromSeconds(Options.RenderPageTimeoutSeconds));
             ctsPage.Token.Register(() =>
             {
-                ReportEngine?.DeleteDocument(clientID, instanceID, documentID);
-                CancellationTokenSources.TryRemove(key, out CancellationTokenSourceRecord c);
-                c?.Page.Dispose();
-                c?.Render.Dispose();
+                // Only the stored record deletes the document; one that a concurrent first poll
+                // made and AddOrUpdate discarded frees only itself.
+                if (CancellationTokenSources.TryRemove(KeyValuePair.Create(key, record)))
+                {
+                    ReportEngine?.DeleteDocument(clientID, instanceID, documentID);
+                }
+                record?.Page.Dispose();
+                record?.Render.Dispose();
             });
             var ctsRender = new CancellationTokenSource();
             ctsRender.CancelAfter(TimeSpan.FromSeconds(Options.RenderReportTimeoutSeconds));
@@ -172,7 +180,7 @@ public class ReportControllerCommon
             {
                 ctsPage.Cancel();
             });
-            return new CancellationTokenSourceRecord(ctsPage, ctsRender);
+            return record = new CancellationTokenSourceRecord(ctsPage, ctsRender);
         }, (key, current) =>
         {
             current.Page.CancelAfter(TimeSpan.FromSeconds(Options.RenderPageTimeoutSeconds));
@@ -185,8 +193,8 @@ public class ReportControllerCommon
             if (info.DocumentReady)
             {
                 CancellationTokenSources.TryRemove(cancellationKey, out CancellationTokenSourceRecord v);
-                v.Page.Dispose();
-                v.Render.Dispose();
+                v?.Page.Dispose();
+                v?.Render.Dispose();
             }
             return res;
         }

@@ -45,6 +45,10 @@ namespace Talrenia.TelerikReporting
             {
                 return typeof(Decimal);
             }
+            else if (parameter.DataType == "Float")
+            {
+                return typeof(double);
+            }
             else if (parameter.DataType == "Boolean")
             {
                 return typeof(bool);
@@ -271,7 +275,7 @@ namespace Talrenia.TelerikReporting
 
                                                     if (paramsMultiValue.Keys.Count > 0)
                                                     {
-                                                        command.CommandText = command.CommandText.Replace(spr.Name, String.Join<string>(',', paramsMultiValue.Keys));
+                                                        command.CommandText = Regex.Replace(command.CommandText, Regex.Escape(spr.Name) + @"\b", String.Join<string>(',', paramsMultiValue.Keys));
                                                     }
                                                     else
                                                     {
@@ -439,8 +443,15 @@ namespace Talrenia.TelerikReporting
             Telerik.Reporting.ReportSource reportSource = (await new CustomResolver<TKey>(reportsPath, serviceProvider, Logger, cancellationToken).ResolveReport2(reportName, parameterCollection));
 
             CultureInfo cultureOld = CultureInfo.CurrentCulture;
-            Telerik.Reporting.Processing.RenderingResult? result = reportProcessor.RenderReport(format, reportSource, deviceInfo);
-            CultureInfo.CurrentCulture = cultureOld;
+            Telerik.Reporting.Processing.RenderingResult? result;
+            try
+            {
+                result = reportProcessor.RenderReport(format, reportSource, deviceInfo);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = cultureOld;
+            }
             return result.DocumentBytes;
         }
 

@@ -32,11 +32,18 @@ public class TelerikHelper : ITelerikHelper
 
 			var reportSource = await reportSourceResolver.ResolveReport2(ReportName, ParameterCollection);
 
-			// Captures the current culture and puts it back once RenderReport returns, so the
-			// caller's thread keeps the culture it had even if rendering changes it.
+			// Captures the current culture and puts it back once RenderReport returns or throws, so
+			// the caller's thread keeps the culture it had even if rendering changes it.
 			var ci = CultureInfo.CurrentCulture;
-			var result = reportProcessor.RenderReport(Format, reportSource, deviceInfo, cancellationToken);
-			CultureInfo.CurrentCulture = ci;
+			RenderingResult result;
+			try
+			{
+				result = reportProcessor.RenderReport(Format, reportSource, deviceInfo, cancellationToken);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = ci;
+			}
 
 			var bytes = result.DocumentBytes;
 			return bytes;

@@ -42,11 +42,16 @@ public class CacheStorageTests(HostFixture host)
 		var other = new SqlDistributedSynchronizationProvider(scope.ServiceProvider.GetRequiredService<IConfiguration>().GetConnectionString("DefaultConnection"));
 		var key = $"lock:{Guid.NewGuid():N}";
 
+		Task<IDisposable> second;
 		using (storage.AcquireLock(key))
 		{
 			Assert.Null(other.TryAcquireLock(key));
+			second = Task.Run(() => storage.AcquireLock(key));
+			Assert.False(second.Wait(500));
 		}
 
+		Assert.True(second.Wait(5000));
+		second.Result.Dispose();
 		Assert.Null(other.TryAcquireLock(key));
 		using var handle = other.TryAcquireLock(key, TimeSpan.FromSeconds(20));
 		Assert.NotNull(handle);

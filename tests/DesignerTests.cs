@@ -35,7 +35,10 @@ public class DesignerTests(HostFixture host)
 		Assert.Equal("v1", await client.GetStringAsync(definition));
 		await Save(header.FileName, "v2");
 		await Save(header.IDReportHeader.ToString(), "v3");
-		await Save($"Unknown{Guid.NewGuid():N}.trdp", "lost");
+		var freshName = $"New{Guid.NewGuid():N}.trdp";
+		var fresh = $"api/reportdesigner/definitions/{freshName}";
+		await Save(freshName, "new");
+		Assert.Equal("new", await client.GetStringAsync(fresh));
 		Assert.Equal("v3", await client.GetStringAsync(definition));
 		using (var scope = host.Services.CreateScope())
 		{
@@ -43,10 +46,11 @@ public class DesignerTests(HostFixture host)
 			Assert.Equal([1, 2, 3], await versions.OrderBy(v => v.Version).Select(v => v.Version).ToListAsync());
 		}
 
-		await client.DeleteAsync(definition);
-		Assert.Equal("v3", await client.GetStringAsync(definition));
+		await client.DeleteAsync(fresh);
+		Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(fresh)).StatusCode);
 		await client.DeleteAsync($"api/reportdesigner/definitions/{header.IDReportHeader}");
 		Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(definition)).StatusCode);
+		Assert.DoesNotContain(header.FileName, await client.GetStringAsync("api/reportdesigner/definitions"));
 		Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("api/reportdesigner/definitionfolders?uri=Nowhere")).StatusCode);
 	}
 }

@@ -35,6 +35,13 @@ public class RenderingTests(HostFixture host)
 		Assert.StartsWith("Report Sales", sales);
 		Assert.Contains("  Report SalesNotes", sales);
 		await Assert.ThrowsAsync<InvalidOperationException>(() => helper.RenderReport("Missing.trdp", []));
+		var outside = Path.Combine(Path.GetTempPath(), $"Outside{Guid.NewGuid():N}.trdp");
+		await File.WriteAllTextAsync(outside, "<Report Name=\"Outside\" />");
+		foreach (var reportId in new[] { outside, Path.GetRelativePath(Path.GetDirectoryName(SalesFile(scope)), outside) })
+		{
+			await Assert.ThrowsAsync<InvalidOperationException>(() => helper.RenderReport(reportId, []));
+		}
+		File.Delete(outside);
 		Assert.Contains("Error rendering report 'Missing.trdp' as PDF", host.Log.Errors);
 	}
 
@@ -105,10 +112,14 @@ public class RenderingTests(HostFixture host)
 	{
 		using var scope = host.Services.CreateScope();
 		var db = scope.ServiceProvider.GetRequiredService<IReportingDbContext<Guid>>();
-		var clientSource = new ClientReportSource { Report = "Sales.trdp", ParameterValues = { ["Years"] = new List<object> { "2024" } } };
+		var clientSource = new ClientReportSource { Report = "Sales.trdp", ParameterValues = { ["Region"] = "East", ["Years"] = new List<object> { "2024" } } };
 		var instanceId = Guid.NewGuid().ToString();
 		ReportControllerCommon.CreateInstance<Guid>(Guid.NewGuid().ToString(), "client", clientSource, new CustomResolverController(),
 			(_, _) => new JsonResult(new { InstanceId = instanceId }));
+		var resolver = scope.ServiceProvider.GetRequiredService<ICustomResolver>();
+		resolver.controller.InstanceId = instanceId;
+		var resolved = HostFixture.Document(await resolver.ResolveReport2("Sales.trdp", [new Parameter { Name = "Years", Value = 2025 }]));
+		Assert.Equal([new SalesRow("East", 2025, 25004m)], (List<SalesRow>)((ObjectDataSource)HostFixture.AllItems(resolved).OfType<DataItem>().Single(item => item.Name == "SalesTable").DataSource).DataSource);
 
 		async Task<object> Rows()
 		{

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Abstractions;
@@ -23,6 +24,7 @@ public class ServiceTests(HostFixture host)
 
 		Assert.Same(resolver, scope.ServiceProvider.GetRequiredService<IReportSourceResolver>());
 		Assert.NotSame(resolver, other.ServiceProvider.GetRequiredService<IReportSourceResolver>());
+		Assert.EndsWith("." + scope.ServiceProvider.GetRequiredService<IWebHostEnvironment>().EnvironmentName, scope.ServiceProvider.GetRequiredService<ReportServiceConfiguration>().HostAppId);
 		Assert.Throws<InvalidOperationException>(() => new ServiceCollection().AddTelerikReporting<Guid>());
 	}
 

@@ -76,12 +76,12 @@ public static class TelerikReportingExtensions
 		{
 			var config = sp.GetRequiredService<IConfiguration>();
 			var environment = sp.GetRequiredService<IWebHostEnvironment>();
-			// With no options value the id is the entry assembly name plus the environment, e.g.
-			// "Shop.Web" and "Development" give "Shop.Web.Development". Otherwise the configured
-			// HostAppId is used, or an empty string when it is null.
-			var hostAppId = sp.GetService<IOptions<ReportServiceConfiguration>>()?.Value == null
+			// With no configured HostAppId the id is the entry assembly name plus the environment,
+			// e.g. "Shop.Web" and "Development" give "Shop.Web.Development", as for the storage
+			// folders. Otherwise the configured HostAppId is used.
+			var hostAppId = string.IsNullOrWhiteSpace(sp.GetService<IOptions<ReportServiceConfiguration>>()?.Value?.HostAppId)
 				? System.Reflection.Assembly.GetEntryAssembly().GetName().Name + "." + environment.EnvironmentName
-				: sp.GetService<IOptions<ReportServiceConfiguration>>().Value.HostAppId ?? "";
+				: sp.GetService<IOptions<ReportServiceConfiguration>>().Value.HostAppId;
 			return new ReportServiceConfiguration
 			{
 				ReportingEngineConfiguration = config,
