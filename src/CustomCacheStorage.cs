@@ -37,15 +37,15 @@ namespace Talrenia.TelerikReporting
             using (AcquireLock(key))
             {
                 byte[] members = GetBytes(key);
-                HashSet<string> souls = members == null ? new HashSet<string>() : JsonSerializer.Deserialize<HashSet<string>>(members);
-                if (souls == null)
+                HashSet<string> set = members == null ? new HashSet<string>() : JsonSerializer.Deserialize<HashSet<string>>(members);
+                if (set == null)
                 {
                     Trace.WriteLine("Incorrect value (null) deserialized. Make sure you are using CacheStorage inside single-instance application deployment only.");
                     throw new ApplicationException("Incorrect value (null) deserialized. Make sure you are using CacheStorage inside single-instance application deployment only.");
                 }
 
-                _ = souls.Add(value);
-                SetBytes(key, JsonSerializer.SerializeToUtf8Bytes(souls));
+                _ = set.Add(value);
+                SetBytes(key, JsonSerializer.SerializeToUtf8Bytes(set));
             }
         }
 
@@ -61,12 +61,12 @@ namespace Talrenia.TelerikReporting
                 byte[] members = GetBytes(key);
                 if (members != null)
                 {
-                    HashSet<string> souls = JsonSerializer.Deserialize<HashSet<string>>(members);
-                    if (souls.Remove(value))
+                    HashSet<string> set = JsonSerializer.Deserialize<HashSet<string>>(members);
+                    if (set.Remove(value))
                     {
-                        if (souls.Any())
+                        if (set.Any())
                         {
-                            SetBytes(key, JsonSerializer.SerializeToUtf8Bytes(souls));
+                            SetBytes(key, JsonSerializer.SerializeToUtf8Bytes(set));
                         }
                         else
                         {

@@ -27,8 +27,8 @@ namespace Talrenia.TelerikReporting
 
         public virtual IEnumerable<string> ListDefinitions()
         {
-            var supplierNames = db.ReportHeader.Where(r => !r.Deleted).Select(r => r.FileName).ToList();
-            return supplierNames;
+            var fileNames = db.ReportHeader.Where(r => !r.Deleted).Select(r => r.FileName).ToList();
+            return fileNames;
         }
 
         public byte[] GetDefinition(string definitionId)

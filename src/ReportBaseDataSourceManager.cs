@@ -167,16 +167,16 @@ public class ReportBaseDataSourceManager<TKey>
 
         foreach (var method in methods)
         {
-            var parameterAttr = method.GetCustomAttribute(typeof(ReportDataSourceAttribute)) as ReportDataSourceAttribute;
-            if (parameterAttr != null)
+            var dataSourceAttr = method.GetCustomAttribute(typeof(ReportDataSourceAttribute)) as ReportDataSourceAttribute;
+            if (dataSourceAttr != null)
             {
                 // Attributes without a DataSourceName are skipped entirely.
-                if (parameterAttr.DataSourceName != null)
+                if (dataSourceAttr.DataSourceName != null)
                 {
                     // In parameters-only mode, only methods flagged ParameterDataSource run. The
                     // others get an empty instance of their return type, so the data source still
                     // exists but holds no rows.
-                    if (!ParametersOnly || parameterAttr.ParameterDataSource)
+                    if (!ParametersOnly || dataSourceAttr.ParameterDataSource)
                     {
                         // The method is invoked with no arguments, so data methods must take none
                         // and read their inputs from the properties set in the constructor.
@@ -192,19 +192,19 @@ public class ReportBaseDataSourceManager<TKey>
                         // A null result gets no entry, so a SqlDataSource with that name is left
                         // in place. Two methods with the same DataSourceName make Add throw.
                         if (val != null)
-                            result.Add(parameterAttr.DataSourceName, val);
+                            result.Add(dataSourceAttr.DataSourceName, val);
                     }
                     else
                     {
                         // A Task<List<string>> return type is unwrapped to List<string> before it
                         // is instantiated, so the result type needs a parameterless constructor.
-                        var valAux = this.report.GetType().GetMethod(method.Name).ReturnType;
-                        if (valAux.IsAssignableTo(typeof(Task)))
+                        var returnType = this.report.GetType().GetMethod(method.Name).ReturnType;
+                        if (returnType.IsAssignableTo(typeof(Task)))
                         {
-                            valAux = valAux.GetGenericArguments()[0];
+                            returnType = returnType.GetGenericArguments()[0];
                         }
-                        var inst = Activator.CreateInstance(valAux);
-                        result.Add(parameterAttr.DataSourceName, inst);
+                        var inst = Activator.CreateInstance(returnType);
+                        result.Add(dataSourceAttr.DataSourceName, inst);
                     }
                 }
             }

@@ -154,7 +154,7 @@ public class ReportControllerCommon
         TelerikReportingOptions Options,
         string clientID, string instanceID, string documentID)
     {
-        var ReportEngine = ReportControllerCommon.ReportEngine(controller);
+        var reportEngine = ReportEngine(controller);
 
         var cancellationKey = string.Join("|", [clientID, instanceID, documentID]);
 
@@ -169,7 +169,7 @@ public class ReportControllerCommon
                 // made and AddOrUpdate discarded frees only itself.
                 if (CancellationTokenSources.TryRemove(KeyValuePair.Create(key, record)))
                 {
-                    ReportEngine?.DeleteDocument(clientID, instanceID, documentID);
+                    reportEngine?.DeleteDocument(clientID, instanceID, documentID);
                 }
                 record?.Page.Dispose();
                 record?.Render.Dispose();
@@ -189,7 +189,7 @@ public class ReportControllerCommon
         try
         {
             var res = BaseGetDocumentInfo(clientID, instanceID, documentID);
-            var info = ReportEngine.GetDocumentInfo(clientID, instanceID, documentID);
+            var info = reportEngine.GetDocumentInfo(clientID, instanceID, documentID);
             if (info.DocumentReady)
             {
                 CancellationTokenSources.TryRemove(cancellationKey, out CancellationTokenSourceRecord v);

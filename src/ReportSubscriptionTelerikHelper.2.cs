@@ -178,9 +178,9 @@ namespace Talrenia.TelerikReporting
                     ParametersOnly = true
                 };
                 InstanceReportSource results = (InstanceReportSource)(await new CustomResolver<TKey>(ReportsPath, serviceProvider, customResolverController, Logger).ResolveReport2(ReportName, parameterCollection));
-                Telerik.Reporting.ReportParameterCollection p2 = ((Telerik.Reporting.Report)results.ReportDocument).ReportParameters;
+                Telerik.Reporting.ReportParameterCollection resolvedParameters = ((Telerik.Reporting.Report)results.ReportDocument).ReportParameters;
 
-                foreach (Telerik.Reporting.ReportParameter parameter in p2)
+                foreach (Telerik.Reporting.ReportParameter parameter in resolvedParameters)
                 {
 
                     Talrenia.TelerikReporting.ViewModels.ReportParameters ReportParameterNew = new Talrenia.TelerikReporting.ViewModels.ReportParameters
@@ -218,9 +218,9 @@ namespace Talrenia.TelerikReporting
                         //AvailableValues
                         if (parameter.AvailableValues.DataSource != null)
                         {
-                            Regex reg = new Regex(@"=\s*Fields\.+", RegexOptions.IgnoreCase);
-                            string displayMember = reg.Replace(parameter.AvailableValues.DisplayMember, "").Trim();
-                            string valueMember = reg.Replace(parameter.AvailableValues.ValueMember, "").Trim();
+                            Regex fieldsPrefix = new Regex(@"=\s*Fields\.+", RegexOptions.IgnoreCase);
+                            string displayMember = fieldsPrefix.Replace(parameter.AvailableValues.DisplayMember, "").Trim();
+                            string valueMember = fieldsPrefix.Replace(parameter.AvailableValues.ValueMember, "").Trim();
                             ReportParameterNew.AvailableValues = new List<Talrenia.TelerikReporting.ViewModels.ReportParameterValue>();
 
                             if (parameter.AvailableValues.DataSource is Telerik.Reporting.SqlDataSource)
@@ -240,14 +240,14 @@ namespace Talrenia.TelerikReporting
                                         {
                                             object parameterValue = spr.Value;
 
-                                            Regex reg2 = new Regex(@"=\s*Parameters\.+", RegexOptions.IgnoreCase);
-                                            Regex reg3 = new Regex(@"\.Value+", RegexOptions.IgnoreCase);
+                                            Regex parametersPrefix = new Regex(@"=\s*Parameters\.+", RegexOptions.IgnoreCase);
+                                            Regex valueSuffix = new Regex(@"\.Value+", RegexOptions.IgnoreCase);
                                             if (parameterValue != null)
                                             {
-                                                if (reg2.IsMatch(parameterValue.ToString() ?? ""))
+                                                if (parametersPrefix.IsMatch(parameterValue.ToString() ?? ""))
                                                 {
-                                                    string parameterField = reg2.Replace(parameterValue.ToString() ?? "", "");
-                                                    parameterField = reg3.Replace(parameterField, "");
+                                                    string parameterField = parametersPrefix.Replace(parameterValue.ToString() ?? "", "");
+                                                    parameterField = valueSuffix.Replace(parameterField, "");
 
                                                     parameterValue = parameterCollection.Where(a => a.Name == parameterField.ToString()).Select(a => a.Value).FirstOrDefault();
                                                 }
