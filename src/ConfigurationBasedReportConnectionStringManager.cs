@@ -117,8 +117,7 @@ namespace Talrenia.TelerikReporting
 
                 if (item.Action is NavigateToReportAction navigateToReportAction)
                 {
-                    ReportSource reportSource = UpdateReportSource(navigateToReportAction.ReportSource);
-                    navigateToReportAction.ReportSource = reportSource;
+                    navigateToReportAction.ReportSource = UpdateReportSource(navigateToReportAction.ReportSource);
                 }
 
                 if (item is SubReport subReport)

@@ -115,8 +115,7 @@ namespace Talrenia.TelerikReporting
                         }
                     }
 
-                    ReportSource reportSource = await new ReportBaseDataSourceManager<TKey>(reportInstance, db, clientReportSource, controller.ParametersOnly, controller.source).UpdateReportSource(source, controller.CancellationToken);
-                    source = reportSource;
+                    source = await new ReportBaseDataSourceManager<TKey>(reportInstance, db, clientReportSource, controller.ParametersOnly, controller.source).UpdateReportSource(source, controller.CancellationToken);
                 }
                 else if (parameters != null)
                 {

@@ -143,8 +143,7 @@ namespace Talrenia.TelerikReporting
 
         public async Task<byte[]> GetAsync(string resourceName)
         {
-            var task = await this.GetDefinitionAsync(resourceName);
-            return task;
+            return await this.GetDefinitionAsync(resourceName);
         }
 
         public virtual Task<ResourceFolderModel> GetFolderAsync(string uri)

@@ -17,7 +17,7 @@ public interface ICustomResolver : IReportSourceResolver
 	Task<ReportSource> ResolveReport2(string report, ParameterCollection parameters);
 
 	public ICustomResolverController controller { get; }
-	public Talrenia.TelerikReporting.Reports.ReportBase reportInstance { get; set; }
+	public ReportBase reportInstance { get; set; }
 }
 
 public interface ICustomResolverController

@@ -114,7 +114,7 @@ public class ReportBaseDataSourceManager<TKey>
                             }
                             else
                             {
-                                convItem = ((JToken)item).Value<string>();
+                                convItem = item.Value<string>();
                             }
 
                             objList.Add(convItem);
@@ -280,8 +280,7 @@ public class ReportBaseDataSourceManager<TKey>
         // The Uri is used as a local file path and must point to a packaged report.
         using (FileStream sourceStream = File.OpenRead(uriReportSource.Uri))
         {
-            var report = (Report)reportPackager.UnpackageDocument(sourceStream);
-            return report;
+            return (Report)reportPackager.UnpackageDocument(sourceStream);
         }
     }
 
@@ -296,8 +295,7 @@ public class ReportBaseDataSourceManager<TKey>
         using (var xmlReader = XmlReader.Create(uriReportSource.Uri, settings))
         {
             ReportXmlSerializer reportSerializer = new ReportXmlSerializer();
-            var report = (Report)reportSerializer.Deserialize(xmlReader);
-            return report;
+            return (Report)reportSerializer.Deserialize(xmlReader);
         }
     }
 
@@ -314,8 +312,7 @@ public class ReportBaseDataSourceManager<TKey>
         using (var xmlReader = XmlReader.Create(textReader, settings))
         {
             ReportXmlSerializer reportSerializer = new ReportXmlSerializer();
-            var report = (Report)reportSerializer.Deserialize(xmlReader);
-            return report;
+            return (Report)reportSerializer.Deserialize(xmlReader);
         }
     }
 

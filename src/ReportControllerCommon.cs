@@ -53,7 +53,7 @@ public class ReportControllerCommon
         finally
         {
             CustomResolver<TKey>.ReportSources.TryRemove(tempInstanceId, out _);
-            ReportClasses.TryRemove(tempInstanceId, out ReportBase v);
+            ReportClasses.TryRemove(tempInstanceId, out _);
         }
     }
 
@@ -70,7 +70,7 @@ public class ReportControllerCommon
             ReportBaseDataSourceManager<TKey>.ClearCache(CustomResolver<TKey>.ReportSources[controller.InstanceId]);
             CustomResolver<TKey>.ReportSources.TryRemove(controller.InstanceId, out _);
         }
-        ReportClasses.TryRemove(controller.InstanceId, out ReportBase v);
+        ReportClasses.TryRemove(controller.InstanceId, out _);
     }
 
     public static IActionResult CreateDocument(string clientID, string instanceID, CreateDocumentArgs args,
@@ -107,7 +107,7 @@ public class ReportControllerCommon
             controller.ParametersOnly = false;
             if (ReportClasses.ContainsKey(instanceID))
             {
-                ReportClasses.TryRemove(instanceID, out ReportBase v);
+                ReportClasses.TryRemove(instanceID, out _);
             }
         }
     }
@@ -121,7 +121,7 @@ public class ReportControllerCommon
                 _ = Task.Run(async () =>
                 {
                     await Task.Delay(TimeSpan.FromMinutes(1));
-                    ReportClasses.TryRemove(instanceID, out ReportBase v);
+                    ReportClasses.TryRemove(instanceID, out _);
                 });
             }
             return new ReportProgressStatus
@@ -143,9 +143,7 @@ public class ReportControllerCommon
         var property = typeof(ReportsControllerBase)
             .GetProperty("Engine", BindingFlags.NonPublic | BindingFlags.Instance);
 
-        var value = property.GetGetMethod(true).Invoke(controller, null);
-
-        return (IReportEngine)value;
+        return (IReportEngine)property.GetGetMethod(true).Invoke(controller, null);
     }
 
     public static IActionResult GetDocumentInfo(
@@ -158,7 +156,7 @@ public class ReportControllerCommon
 
         var cancellationKey = string.Join("|", [clientID, instanceID, documentID]);
 
-        var sources = CancellationTokenSources.AddOrUpdate(cancellationKey, (key) =>
+        CancellationTokenSources.AddOrUpdate(cancellationKey, (key) =>
         {
             CancellationTokenSourceRecord record = null;
             var ctsPage = new CancellationTokenSource();

@@ -249,7 +249,7 @@ namespace Talrenia.TelerikReporting
                                                     string parameterField = parametersPrefix.Replace(parameterValue.ToString() ?? "", "");
                                                     parameterField = valueSuffix.Replace(parameterField, "");
 
-                                                    parameterValue = parameterCollection.Where(a => a.Name == parameterField.ToString()).Select(a => a.Value).FirstOrDefault();
+                                                    parameterValue = parameterCollection.Where(a => a.Name == parameterField).Select(a => a.Value).FirstOrDefault();
                                                 }
                                             }
 
@@ -440,7 +440,7 @@ namespace Talrenia.TelerikReporting
                 }
             }
 
-            Telerik.Reporting.ReportSource reportSource = (await new CustomResolver<TKey>(reportsPath, serviceProvider, Logger, cancellationToken).ResolveReport2(reportName, parameterCollection));
+            Telerik.Reporting.ReportSource reportSource = await new CustomResolver<TKey>(reportsPath, serviceProvider, Logger, cancellationToken).ResolveReport2(reportName, parameterCollection);
 
             CultureInfo cultureOld = CultureInfo.CurrentCulture;
             Telerik.Reporting.Processing.RenderingResult? result;

@@ -45,8 +45,7 @@ public class TelerikHelper : ITelerikHelper
 				CultureInfo.CurrentCulture = ci;
 			}
 
-			var bytes = result.DocumentBytes;
-			return bytes;
+			return result.DocumentBytes;
 		}
 		catch (Exception e)
 		{

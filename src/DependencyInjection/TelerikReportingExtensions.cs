@@ -64,7 +64,7 @@ public static class TelerikReportingExtensions
 		// connection string.
 		services.TryAddSingleton<IDistributedLockProvider>(sp =>
 		{
-			var config = sp.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>();
+			var config = sp.GetRequiredService<IConfiguration>();
 			var connectionString = config.GetConnectionString("DefaultConnection");
 			return new SqlDistributedSynchronizationProvider(connectionString);
 		});
