@@ -394,7 +394,6 @@ namespace Talrenia.TelerikReporting
             Telerik.Reporting.ParameterCollection parameterCollection = new ParameterCollection();
             foreach (Talrenia.TelerikReporting.ViewModels.ReportParameters p in subscriptionParameters)
             {
-                string dataType = p.DataType;
                 if (p.IsMultiSelect)
                 {
                     var listType = typeof(List<>).MakeGenericType(GetType(p));
