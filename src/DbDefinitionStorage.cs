@@ -55,25 +55,18 @@ namespace Talrenia.TelerikReporting
         public virtual async Task SaveDefinitionAsync(string definitionId, byte[] definition)
         {
             var definitionGuid = Guid.Empty;
+            ReportHeader result;
             if (Guid.TryParse(definitionId, out definitionGuid))
             {
-                var result = await db.ReportHeader.FirstOrDefaultAsync(rh => rh.IDReportHeader == definitionGuid  && !rh.Deleted);
-                if (result != null)
+                result = await db.ReportHeader.FirstOrDefaultAsync(rh => rh.IDReportHeader == definitionGuid  && !rh.Deleted);
+                if (result == null)
                 {
-                    var reportVersion = await db.ReportVersion.Where(rv => rv.ReportHeaderID == definitionGuid).OrderByDescending(rv=>rv.Version).FirstOrDefaultAsync();
-                    var newReportVersion = db.ReportVersion.New();
-                    newReportVersion.ReportHeaderID = result.IDReportHeader;
-                    newReportVersion.Version = (reportVersion?.Version ?? 0) + 1;
-                    newReportVersion.BinaryData = definition;
-
-                    db.ReportVersion.Add(newReportVersion);
-                    await db.SaveChangesAsync();
+                    return;
                 }
-                
             }
             else
             {
-                var result = await db.ReportHeader.FirstOrDefaultAsync(rh => rh.FileName == definitionId && !rh.Deleted);
+                result = await db.ReportHeader.FirstOrDefaultAsync(rh => rh.FileName == definitionId && !rh.Deleted);
                 if (result == null)
                 {
                     // A new name gets a new header, whose first version is saved below.
@@ -82,17 +75,16 @@ namespace Talrenia.TelerikReporting
                     result.FileName = definitionId;
                     db.ReportHeader.Add(result);
                 }
-
-                var reportVersion = await db.ReportVersion.Where(rv => rv.ReportHeaderID == result.IDReportHeader).OrderByDescending(rv => rv.Version).FirstOrDefaultAsync();
-                var newReportVersion = db.ReportVersion.New();
-                newReportVersion.ReportHeaderID = result.IDReportHeader;
-                newReportVersion.Version = (reportVersion?.Version ?? 0) + 1;
-                newReportVersion.BinaryData = definition;
-
-                db.ReportVersion.Add(newReportVersion);
-                await db.SaveChangesAsync();
             }
 
+            var reportVersion = await db.ReportVersion.Where(rv => rv.ReportHeaderID == result.IDReportHeader).OrderByDescending(rv => rv.Version).FirstOrDefaultAsync();
+            var newReportVersion = db.ReportVersion.New();
+            newReportVersion.ReportHeaderID = result.IDReportHeader;
+            newReportVersion.Version = (reportVersion?.Version ?? 0) + 1;
+            newReportVersion.BinaryData = definition;
+
+            db.ReportVersion.Add(newReportVersion);
+            await db.SaveChangesAsync();
         }
 
         public void DeleteDefinition(string definitionId)
